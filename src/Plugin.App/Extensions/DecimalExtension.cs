@@ -1,0 +1,8 @@
+using System;
+
+namespace Plugin.App.Extensions;
+
+public static class DecimalExtension
+{
+    public static long toTiins(this decimal value) => ((decimal)Math.Round(value, 2) * 100m).TryToUInt32Parse();
+}

@@ -18,8 +18,8 @@ using Serilog;
 using TimeException = Plugin.App.Exceptions.TimeException;
 using UniversalCommunicatorClientLibrary.Models;
 using ReactiveUI;
-using Clients.Bellissimo.Models;
-using Clients.Bellissimo.Interfaces;
+using Clients.Ixtano.Models;
+using Clients.Ixtano.Interfaces;
 
 namespace Plugin.App.Services
 {

@@ -1,5 +1,6 @@
 using System;
 using Resto.Front.Api.Data.Print;
+using Plugin.App.Extensions;
 using Plugin.Sdk.Extensions;
 using System.Xml.Linq;
 using System.Text;
@@ -24,7 +25,7 @@ namespace Plugin.App.Helpers
                 OrderId = orderId,
                 OrganizationId = organizationId
             };
-            var data2 = (Convert.ToBase64String(Encoding.UTF8.GetBytes(data.ToJson(Formatting.Indented))));
+            var data2 = (Convert.ToBase64String(Encoding.UTF8.GetBytes(data.StringToJson(Formatting.Indented))));
             return data2;
         }
     }

@@ -148,25 +148,25 @@ namespace Plugin.App.Services
                 {
                     _logger?.Information("Для заказа {Num}:{Id} успешно выполнен возврат", order.Number, order.Id);
                     
-                    _operationService.AddNotificationMessage("Возврат успешно выполнен", TimeSpan.FromSeconds(15));
+                    _operationService.NotificationMessage("Возврат успешно выполнен", TimeSpan.FromSeconds(15));
                     return true;
                 }
 
                 _logger?.Information("Не удалось выполнить возврат для заказа {Num}:{Id}", order.Number, order.Id);
                 
-                _operationService.AddErrorMessage("Не удалось выполнить возврат, проверьте доступность ФР", TimeSpan.FromMinutes(2));
+                _operationService.ErrorMessage("Не удалось выполнить возврат, проверьте доступность ФР", TimeSpan.FromMinutes(2));
 
                 return false;
             }
             catch (ArgumentNullException e)
             {
-                _operationService.AddErrorMessage(e.Message, TimeSpan.FromMinutes(2));
+                _operationService.ErrorMessage(e.Message, TimeSpan.FromMinutes(2));
                 _logger?.Error(e, "process fiscalization return exception");
                 return false;
             }
             catch (Exception e)
             {
-                _operationService.AddErrorMessage(e.Message, TimeSpan.FromMinutes(2));
+                _operationService.ErrorMessage(e.Message, TimeSpan.FromMinutes(2));
                 _logger?.Error(e, "process fiscalization return exception");
                 return false;
             }

@@ -6,6 +6,8 @@ using System.Reflection;
 using Autofac;
 using Clients.Ixtano;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Plugin.App.EventHandlers;
 using Plugin.App.Interfaces;
 using Plugin.App.Processors;
@@ -44,8 +46,11 @@ namespace Plugin.App
             builder.RegisterInstance(PluginContext.Integration);
             builder.RegisterInstance(PluginContext.Operations.AuthenticateByPin(constants.IikoUserPin));
             builder.RegisterInstance(Log.Logger);
-            // записи кеша хранятся, пока их не удалят
-            builder.RegisterInstance<IAppCache>(new CachingService { DefaultCachePolicy = { DefaultCacheDurationSeconds = int.MaxValue } });
+            // свой кеш плагина, записи хранятся, пока их не удалят
+            builder.RegisterInstance<IAppCache>(new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions())))
+            {
+                DefaultCachePolicy = { DefaultCacheDurationSeconds = int.MaxValue }
+            });
             builder.RegisterInstance(new GeneralTerminalInfo { ConfigsDirectoryPath = configsDirectory });
             builder.RegisterInstance(constants).As<IGeneralConstantsService>();
             builder.RegisterType<UniversalCommunicatorPluginConfigurationService>().SingleInstance();

@@ -122,6 +122,7 @@ namespace Clients.Ixtano
         private const string OrganizationKey = "BellissimoOrganization";
         private readonly Func<BellissimoConfig> _config;
         private readonly IAppCache _cache;
+        private readonly object _webhooksLock = new object();
 
         public BellissimoClient(Func<BellissimoConfig> config, IAppCache cache)
         {
@@ -147,7 +148,7 @@ namespace Clients.Ixtano
 
         public void SaveFiscalCheque(WebhookData data)
         {
-            lock (_cache)
+            lock (_webhooksLock)
                 File.AppendAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_config().DataFile)), "webhooks.jsonl"),
                     JsonConvert.SerializeObject(data) + Environment.NewLine);
         }

@@ -192,12 +192,12 @@ namespace Plugin.App.Services
 
         private void SpreadDiscountOnOrder(ref SaleRequest cheque, long totalDiscount)
         {
-            var totalCost = cheque.SaleParams.Items.Sum(item => item.Price * (item.Amount / 1000) - item.Discount);
+            var totalCost = cheque.SaleParams.Items.Sum(item => item.Price - item.Discount);
             var distributedDiscount = 0L;
             foreach (var item in cheque.SaleParams.Items)
             {
                 var itemDiscount =
-                    (long) Math.Truncate((decimal) (item.Price * (item.Amount / 1000) - item.Discount) /
+                    (long) Math.Truncate((decimal) (item.Price - item.Discount) /
                                          totalCost * totalDiscount);
                 item.Discount += itemDiscount;
                 distributedDiscount += itemDiscount;
@@ -210,7 +210,7 @@ namespace Plugin.App.Services
             while (remDiscount > 0)
             {
                 var item = cheque.SaleParams.Items.FindLast(item =>
-                    item.Discount < item.Price * (item.Amount / 1000));
+                    item.Discount < item.Price);
                 if (item is null)
                 {
                     _logger?.Information(
@@ -218,7 +218,7 @@ namespace Plugin.App.Services
                     break;
                 }
 
-                var itemPrice = Math.Min(remDiscount, item.Price * (item.Amount / 1000) - item.Discount);
+                var itemPrice = Math.Min(remDiscount, item.Price - item.Discount);
                 item.Discount += itemPrice;
                 remDiscount -= itemPrice;
             }

@@ -31,10 +31,14 @@ namespace Tests
         public void DeliveryWhosePaymentChangedIsRefundedAndSoldAgain()
         {
             var output = Terminal.Session("open", "order delivery Glovo", "add Чай", "pay Payme 10000", "cook", "wait 3",
-                "data is_payment_changed true", "pay Наличные 5000", "print");
+                "data is_payment_changed true", "pay Наличные 5000", "print",
+                "order delivery Glovo", "add Чай", "pay Payme 10000", "data UniversalCommunicator {", "data is_payment_changed true", "print");
 
             Assert.Contains("[INFO] iiko-universal-communicator: Возврат успешно выполнен", output);
             Assert.Contains("| Номер чека: № 2", output);
+            // stored fiscal data that cannot be read: neither a refund nor a second sale
+            Assert.Contains("[ERROR] iiko-universal-communicator: Unexpected end", output);
+            Assert.DoesNotContain("№ 3", output);
         }
 
         [Fact]

@@ -10,6 +10,7 @@ namespace Tests
         [InlineData("over-payment returned from cash", false, "sum=1000000", "add Чай", "pay Наличные 15000")]
         [InlineData("certificate deducted from the items, rounding evened", false, "sum=2200000", "add Чай", "add Чай", "add Чай", "pay Сертификат # 8000", "pay Наличные 22000")]
         [InlineData("SailPlay spread as discount, remainder placed", false, "sum=2300000", "add Чай", "add Картофель фри", "pay SailPlay 5000", "pay Наличные 23000")]
+        [InlineData("SailPlay spread over fractional amounts", false, "sum=500000", "add Чай 0.5", "add Картофель фри 0.5", "pay SailPlay 9000", "pay Наличные 5000")]
         [InlineData("outside fiscal hours only marked goods", true, "sum=1200000", "add Кола 0.5", "add Чай", "pay Visa 22000")]
         [InlineData("outside fiscal hours marked goods sell for cash", true, "sum=1200000", "add Кола 0.5", "pay Наличные 12000")]
         public void SaleFollowsThePayments(string rule, bool outOfHours, string sum, params string[] order)

@@ -8,7 +8,7 @@ namespace Plugin.App.Interfaces
 {
     public interface IFiscalizationService
     {
-        /// <returns> данные фискализации заказа или null </returns>
+        /// <returns> данные фискализации заказа или null, если их нет; сбой их чтения пробрасывается </returns>
         SaleResponseInfo GetFiscalInfo(Guid orderId);
         /// <summary> Записывает данные фискализации во внешние данные заказа </summary>
         void AddFiscalInfo(SendExternalData info);

@@ -72,6 +72,7 @@ namespace Plugin.App.Services
             catch (Exception exception)
             {
                 _logger?.Information(exception, "[Error] При запросе данных фискализация для заказа произошел не предвиденный сбой {0}", exception.Message);
+                throw;
             }
 
             return null;

@@ -108,7 +108,7 @@ namespace Plugin.App.Services
                         });
 
                     if (nomenclatureData is not null)
-                        _cache.Add(_nomenclatureKey, nomenclatureData, DateTimeOffset.MaxValue);
+                        _cache.Add(_nomenclatureKey, nomenclatureData);
 
                     return true;
                 });
@@ -142,7 +142,7 @@ namespace Plugin.App.Services
                         }
                         else
                         {
-                            _cache.Add(_nomenclatureKey, nomenclatureData, DateTimeOffset.MaxValue);
+                            _cache.Add(_nomenclatureKey, nomenclatureData);
                             _lastUpdateNomenclature = nomenclatureData.UpdateAt;
                         }
                     }

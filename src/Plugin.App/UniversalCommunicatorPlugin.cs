@@ -37,7 +37,7 @@ namespace Plugin.App
             var constants = new GeneralConstantsService();
             var configsDirectory = PluginContext.Integration.GetConfigsDirectoryPath();
             Log.Logger = new LoggerConfiguration()
-                .WriteTo.File(Path.Combine(configsDirectory, "logs", "iiko-universal-communicator.log"), rollingInterval: RollingInterval.Day)
+                .WriteTo.File(Path.Combine(configsDirectory, "logs", GeneralConstantsService.ProjectName + ".log"), rollingInterval: RollingInterval.Day)
                 .CreateLogger();
 
             var builder = new ContainerBuilder();

@@ -12,6 +12,7 @@ using Plugin.Sdk.Interfaces;
 using System.Reactive.Disposables;
 using UniversalCommunicatorClientLibrary;
 using Plugin.Sdk.Attributes;
+using Plugin.App.Services;
 using Serilog;
 
 namespace Plugin.App.EventHandlers
@@ -26,7 +27,7 @@ namespace Plugin.App.EventHandlers
         private readonly ICredentials _credentials;
 
         private CompositeDisposable _disposable = new CompositeDisposable();
-        private readonly string _pluginName = "iiko-universal-communicator";
+        private readonly string _pluginName = GeneralConstantsService.ProjectName;
 
         public CafeSessionHandler(
             ILogger logger,
@@ -52,7 +53,7 @@ namespace Plugin.App.EventHandlers
 
         private void MarkPosition((IOrder order, IOperationService operationService, IViewManager viewManager) act)
         {
-            var positions = act.order.Items.OfType<Resto.Front.Api.Data.Orders.IOrderProductItem>().ToArray();
+            var positions = act.order.Items.OfType<IOrderProductItem>().ToArray();
             if (!positions.Any())
             {
                 act.viewManager.ShowErrorPopup("No active products!");

@@ -42,17 +42,9 @@ namespace Plugin.App.EventHandlers
 {
 	public class ChequeProcessor : IChequeTaskProcessor
 	{
-		private ILogger _logger
-		{
-			get;
-			set;
-		}
+		private readonly ILogger _logger;
 
-		private IOperationService _operationService
-		{
-			get;
-			set;
-		}
+		private readonly IOperationService _operationService;
 
 		public ChequeProcessor(ILogger logger, IOperationService operationService)
 		{
@@ -111,7 +103,7 @@ namespace Plugin.App.EventHandlers
 		{
 		}
 
-		public bool IsPrimary => default(bool);
+		public bool IsPrimary => false;
 	}
 }
 namespace Plugin.App.EventHandlers
@@ -147,33 +139,32 @@ namespace Plugin.App.EventHandlers
 			_organization = organizationClient;
 			_bellissimoConfig = bellissimoConfig;
 			_dialogService = dialogService;
-			_operationService.AddButtonToPluginsMenu("UC: Синхронизация данных Bellissimo EPOS", UpdateBellissimoDate).DisposeWith(_disposable);
+			_operationService.AddButtonToPluginsMenu("UC: Синхронизация данных Bellissimo EPOS", UpdateBellissimoData).DisposeWith(_disposable);
 			_operationService.AddButtonToPluginsMenu("UC: Конфигурация", ShowConfigurationView).DisposeWith(_disposable);
 		}
 
-		private void UpdateBellissimoDate((IViewManager viewManager, IReceiptPrinter printer) _)
+		private void UpdateBellissimoData((IViewManager viewManager, IReceiptPrinter printer) _)
 		{
 			try
 			{
 				_cache.Remove("BellissimoOrganization");
 				_organization.GetOrganization(_bellissimoConfig.Get().TerminalId);
 				_nomenclatureService.UpdateNomenclature();
-				_operationService.AddNotificationMessage("Данные Bellissimo успешно обновлены", "iiko-universal-communicator", TimeSpan.FromSeconds(30.0));
+				_operationService.AddNotificationMessage("Данные Bellissimo успешно обновлены", GeneralConstantsService.ProjectName, TimeSpan.FromSeconds(30.0));
 			}
 			catch (Exception ex)
 			{
-				_operationService.AddErrorMessage("Данные Bellissimo не удалось обновить: " + ex.Message, "iiko-universal-communicator", TimeSpan.FromMinutes(2.0));
+				_operationService.AddErrorMessage("Данные Bellissimo не удалось обновить: " + ex.Message, GeneralConstantsService.ProjectName, TimeSpan.FromMinutes(2.0));
 			}
 		}
 
 		private void ShowConfigurationView((IViewManager viewManager, IReceiptPrinter printer) arg)
 		{
-			NamedParameter val = new NamedParameter("viewManager", (object)arg.viewManager);
 			try
 			{
 				if (arg.viewManager.CheckAdminPermission())
 				{
-					_dialogService.ShowDialog<ConfigurationViewModel>((ProcessAttachingType)0, (Screen)null, new NamedParameter[1] { val });
+					_dialogService.ShowDialog<ConfigurationViewModel>(ProcessAttachingType.Front, null, new NamedParameter("viewManager", arg.viewManager));
 				}
 				else
 				{
@@ -242,7 +233,7 @@ namespace Plugin.App.EventHandlers
 					.Where(entity => entity.Entity.Items.All(p => p.Status == OrderItemStatus.CookingCompleted))
 					.Subscribe(e =>
 					{
-						CookingComplitedHandler(e);
+						CookingCompletedHandler(e);
 					}).DisposeWith(_disposable);
 			}
 		}
@@ -256,7 +247,7 @@ namespace Plugin.App.EventHandlers
 				OrderStatus = @event.Entity.Status,
 				OrderComment = @event.Entity.Comment,
 				OrderResultSum = @event.Entity.ResultSum,
-				OrderPayments = (from p in (IEnumerable<IPaymentItem>)@event.Entity.Payments
+				OrderPayments = (from p in @event.Entity.Payments
 					select new
 					{
 						Type = p.Type.Name,
@@ -277,11 +268,11 @@ namespace Plugin.App.EventHandlers
 			});
 		}
 
-		private void CookingComplitedHandler(EntityChangedEventArgs<IDeliveryOrder> entityChangedEventArgs)
+		private void CookingCompletedHandler(EntityChangedEventArgs<IDeliveryOrder> entityChangedEventArgs)
 		{
 			try
 			{
-				if (_fiscalDataService.GetFiscalInfo(entityChangedEventArgs.Entity.Id) != null || !((IEnumerable<IPaymentItem>)entityChangedEventArgs.Entity.Payments).Any())
+				if (_fiscalDataService.GetFiscalInfo(entityChangedEventArgs.Entity.Id) != null || !entityChangedEventArgs.Entity.Payments.Any())
 				{
 					return;
 				}
@@ -312,20 +303,20 @@ namespace Plugin.App.EventHandlers
 		private void MarkingPosition(Guid orderId)
 		{
 			IOrder orderById = _operationService.GetOrderById(orderId);
-			string text = _safeExternalDataService.SafeGetExternalData("markedProductsUrl", orderById) ?? _operationService.TryGetOrderExternalDataByKey(orderById, "markedProductsUrl");
-			if (string.IsNullOrEmpty(text))
+			string markedProductsUrl = _safeExternalDataService.SafeGetExternalData(_markedUrl, orderById) ?? _operationService.TryGetOrderExternalDataByKey(orderById, _markedUrl);
+			if (string.IsNullOrEmpty(markedProductsUrl))
 			{
 				throw new Exception("Cannot get marked products url");
 			}
-			List<MarkedProductData> list = _menuItemsClient.GetMarkedProducts(text)?.ToList();
-			if (list == null)
+			List<MarkedProductData> markedProducts = _menuItemsClient.GetMarkedProducts(markedProductsUrl)?.ToList();
+			if (markedProducts == null)
 			{
 				throw new Exception("Cannot get marked products from bellissimo service");
 			}
-			foreach (MarkedProductData markingData in list)
+			foreach (MarkedProductData markingData in markedProducts)
 			{
 				orderById = _operationService.GetOrderById(orderId);
-				if (orderById.Items.OfType<IOrderProductItem>().Count((IOrderProductItem entity) => entity.Product.OuterEconomicActivityNomenclatureCode != null && !string.IsNullOrEmpty(entity.CommodityMark)) == list.Count())
+				if (orderById.Items.OfType<IOrderProductItem>().Count((IOrderProductItem entity) => entity.Product.OuterEconomicActivityNomenclatureCode != null && !string.IsNullOrEmpty(entity.CommodityMark)) == markedProducts.Count())
 				{
 					return;
 				}
@@ -384,7 +375,7 @@ namespace Plugin.App.EventHandlers
 
 		public ManualSendSaleChequeHandler(ILogger logger, IOperationService operationService, IFiscalizationService fiscalDataService, IOrderConverter orderConverter, IUniversalCommunicatorClient client, IAppCache cache)
 		{
-			PluginContext.Operations.AddButtonToClosedOrderScreen("Повтор чека", SendFiscalData, "m 392,411.5 c -14.7,-43.6 -29.2,-86.7 -44.2,-131.1 21.6,10.7 42.1,20.8 62.7,31 21.3,-72.8 -33.7,-170.9 -136,-174.7 0,-22.2 0,-44.4 0,-66.6 123.2,-4.4 243.2,124 198.6,272.4 16.2,8.1 32.5,16.2 49.9,24.8 -44.1,14.9 -87.3,29.5 -131,44.2 z M 174,156.3 c 14.7,43.7 29.2,86.8 44.1,131.1 -21.6,-10.7 -42.2,-20.9 -62.8,-31.1 -21.4,76.6 37.2,172 136.2,174.8 0,22.2 0,44.4 0,66.7 C 166.3,501.4 48.3,372.2 92.7,225.2 76.5,217.1 60.1,209 42.8,200.4 87,185.6 130.1,171 174,156.3 Z").DisposeWith(_disposable);
+			PluginContext.Operations.AddButtonToClosedOrderScreen("Повтор чека", SendFiscalData, GeneralConstantsService.ManualPrintIcon).DisposeWith(_disposable);
 			_client = client;
 			_cache = cache;
 			_orderConverter = orderConverter;

@@ -4,5 +4,5 @@ namespace Plugin.App.Extensions;
 
 public static class DecimalExtension
 {
-    public static long toTiins(this decimal value) => ((decimal)Math.Round(value, 2) * 100m).TryToUInt32Parse();
+    public static long toTiins(this decimal value) => (Math.Round(value, 2) * 100m).TryToUInt32Parse();
 }

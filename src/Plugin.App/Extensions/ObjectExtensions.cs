@@ -78,7 +78,7 @@ public static class ObjectExtensions
     {
         try
         {
-            return (Convert.ToDecimal(sum) / (100m + Convert.ToDecimal(PercentValue))) * Convert.ToDecimal(PercentValue);
+            return (sum / (100m + Convert.ToDecimal(PercentValue))) * Convert.ToDecimal(PercentValue);
         }
         catch
         {

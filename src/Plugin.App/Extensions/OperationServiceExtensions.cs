@@ -1,5 +1,6 @@
 using System;
 using System.Xml.Linq;
+using Plugin.App.Services;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Print;
@@ -21,9 +22,9 @@ namespace Plugin.App.Extensions
 
                 if (string.IsNullOrWhiteSpace(message))
                     return;
-                operationService.AddErrorMessage(message, "iiko-universal-communicator", timeout);
+                operationService.AddErrorMessage(message, GeneralConstantsService.ProjectName, timeout);
 
-                Log.Information("Notification [ERROR] {Sender} {Timeout}: {Message}", "iiko-universal-communicator", timeout, message);
+                Log.Information("Notification [ERROR] {Sender} {Timeout}: {Message}", GeneralConstantsService.ProjectName, timeout, message);
             }
             catch (Exception ex)
             {
@@ -42,9 +43,9 @@ namespace Plugin.App.Extensions
                 if (string.IsNullOrWhiteSpace(message))
                     return;
 
-                operationService.AddNotificationMessage(message, "iiko-universal-communicator", timeout);
+                operationService.AddNotificationMessage(message, GeneralConstantsService.ProjectName, timeout);
 
-                Log.Information("Notification [INFO] {Sender} {Timeout}: {Message}", "iiko-universal-communicator", timeout, message);
+                Log.Information("Notification [INFO] {Sender} {Timeout}: {Message}", GeneralConstantsService.ProjectName, timeout, message);
             }
             catch (Exception ex)
             {
@@ -63,9 +64,9 @@ namespace Plugin.App.Extensions
                 if (string.IsNullOrWhiteSpace(message))
                     return;
 
-                operationService.AddWarningMessage(message, "iiko-universal-communicator", timeout);
+                operationService.AddWarningMessage(message, GeneralConstantsService.ProjectName, timeout);
 
-                Log.Information("Notification [WARN] {Sender} {Timeout}: {Message}", "iiko-universal-communicator", timeout, message);
+                Log.Information("Notification [WARN] {Sender} {Timeout}: {Message}", GeneralConstantsService.ProjectName, timeout, message);
             }
             catch (Exception ex)
             {

@@ -25,8 +25,7 @@ namespace Plugin.App.Helpers
                 OrderId = orderId,
                 OrganizationId = organizationId
             };
-            var data2 = (Convert.ToBase64String(Encoding.UTF8.GetBytes(data.StringToJson(Formatting.Indented))));
-            return data2;
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(data.StringToJson(Formatting.Indented)));
         }
     }
 }

@@ -20,8 +20,8 @@ namespace Plugin.App.Helpers
             new Organization()
             {
                 Inn = "123456789",
-                Name = $"Sample Company",
-                RestaurantAddress = $"Sample City, Sample Street, 1",
+                Name = "Sample Company",
+                RestaurantAddress = "Sample City, Sample Street, 1",
                 DineInFiscalTimes = interval,
                 PickUpFiscalTimes = interval,
                 DeliveryFiscalTimes = interval

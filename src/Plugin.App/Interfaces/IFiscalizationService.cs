@@ -12,7 +12,7 @@ namespace Plugin.App.Interfaces
         SaleResponseInfo GetFiscalInfo(Guid orderId);
         /// <summary> Записывает данные фискализации во внешние данные заказа </summary>
         void AddFiscalInfo(SendExternalData info);
-        Document GetFiscalData(SaleResponseInfo fiscalData, string casheNumber);
+        Document GetFiscalData(SaleResponseInfo fiscalData, string version);
         Document GetFeedbackQR(string orderId, string organizationId);
         bool TryRefundOrder(ref IOrder order);
     }

@@ -83,12 +83,12 @@ namespace Plugin.App.Services
             _saleResponseCache.AddOrUpdate(info);
         }
 
-        public Document GetFiscalData(SaleResponseInfo fiscalData, string casheNumber)
+        public Document GetFiscalData(SaleResponseInfo fiscalData, string version)
         {
             var printDocument = new Document {Markup = new XElement("left")};
 
             printDocument.Markup.Add(new XElement("left", "Фискальная информация"));
-            printDocument.Markup.Add(new XElement("pair", new XAttribute("left", "Номер версии ВК"), new XAttribute("right", casheNumber)));
+            printDocument.Markup.Add(new XElement("pair", new XAttribute("left", "Номер версии ВК"), new XAttribute("right", version)));
             printDocument.Markup.Add(new XElement("pair", new XAttribute("left", "Серийный номер ФМ"), new XAttribute("right", fiscalData.TerminalId)));
             printDocument.Markup.Add(new XElement("pair", new XAttribute("left", "Номер чека"), new XAttribute("right", $"№ {fiscalData.ReceiptSeq}")));
             printDocument.Markup.Add(new XElement("pair", new XAttribute("left", "Фискальный признак"), new XAttribute("right", fiscalData.FiscalSign)));
@@ -192,7 +192,7 @@ namespace Plugin.App.Services
                             {
                                 var editSession = PluginContext.Operations.CreateEditSession();
                                 
-                                editSession.AddOrderExternalData(externalData.Key, externalData.ExternalData, false, (IOrderStub) order);
+                                editSession.AddOrderExternalData(externalData.Key, externalData.ExternalData, false, order);
                                 editSession.SubmitChanges(_credentials);
                             }
                             

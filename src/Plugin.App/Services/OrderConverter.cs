@@ -65,19 +65,19 @@ namespace Plugin.App.Services
 
         private void CheckFiscalAccess(ref IOrder order, bool isForce)
         {
-            var isAllLegalItems =
+            var hasLegalItems =
                 order.Items.OfType<IOrderProductItem>().Any(q =>
                     q.Product.OuterEconomicActivityNomenclatureCode != null || !string.IsNullOrEmpty(q.CommodityMark));
 
             if (order is IDeliveryOrder &&
                 _universalCommutatorConfig.NotFiscalSource.Split(';')
                     .Contains(order.OriginName, StringComparer.OrdinalIgnoreCase))
-                throw new ArgumentException($"Заказ поступил не из фискализируемого источника");
+                throw new ArgumentException("Заказ поступил не из фискализируемого источника");
 
             if (!order.Payments.Any())
                 throw new ArgumentException("К заказу не был добавлен ни один из типов оплаты");
 
-            if (isAllLegalItems)
+            if (hasLegalItems)
                 return;
 
             if (order.Payments.Any(paymentItem => paymentItem.Type.Name.Contains("*")))
@@ -218,9 +218,9 @@ namespace Plugin.App.Services
                     break;
                 }
 
-                var itemPrice = Math.Min(remDiscount, item.Price - item.Discount);
-                item.Discount += itemPrice;
-                remDiscount -= itemPrice;
+                var itemDiscount = Math.Min(remDiscount, item.Price - item.Discount);
+                item.Discount += itemDiscount;
+                remDiscount -= itemDiscount;
             }
         }
 
@@ -268,7 +268,7 @@ namespace Plugin.App.Services
                     productItem.Product.OuterEconomicActivityNomenclatureCode == null)
                     return Array.Empty<SaleItem>();
                 var sales = new List<SaleItem?>();
-                var menuItem = GetProduct(((IEntity) productItem.Product).Id) ??
+                var menuItem = GetProduct(productItem.Product.Id) ??
                                throw new ArgumentNullException(nameof(rootItem),
                                    $"Не удалось получить данные для {productItem.Product.Name} из сервиса Bellissimo");
                 sales.Add(GetSaleItem(new SaleItemRawValue
@@ -288,9 +288,9 @@ namespace Plugin.App.Services
                 if (productItem.AssignedModifiers.Any())
                     sales.AddRange(productItem.AssignedModifiers.Select(item =>
                     {
-                        menuItem = GetProduct(((IEntity) item.Product).Id) ??
+                        menuItem = GetProduct(item.Product.Id) ??
                                    throw new ArgumentNullException(nameof(rootItem),
-                                       $"Не удалось получить данные для [{item.Product.Name}|{((IEntity) item.Product).Id}] из сервиса Bellissimo");
+                                       $"Не удалось получить данные для [{item.Product.Name}|{item.Product.Id}] из сервиса Bellissimo");
                         return GetSaleItem(new SaleItemRawValue
                         {
                             Name = item.Product.Name,
@@ -309,13 +309,12 @@ namespace Plugin.App.Services
                 return sales;
             }
 
-            if (rootItem is IOrderCompoundItem)
+            if (rootItem is IOrderCompoundItem compoundItem)
             {
-                var compoundItem = (IOrderCompoundItem) rootItem;
                 var sales = new List<SaleItem?>();
                 if (compoundItem.PrimaryComponent is not null)
                 {
-                    var menuItem = GetProduct(((IEntity) compoundItem.PrimaryComponent.Product).Id) ??
+                    var menuItem = GetProduct(compoundItem.PrimaryComponent.Product.Id) ??
                                    throw new ArgumentNullException(nameof(rootItem),
                                        $"Не удалось получить данные для {compoundItem.PrimaryComponent.Product.Name} из сервиса Bellissimo");
                     sales.Add(GetSaleItem(new SaleItemRawValue
@@ -335,7 +334,7 @@ namespace Plugin.App.Services
 
                 if (compoundItem.SecondaryComponent is not null)
                 {
-                    var menuItem = GetProduct(((IEntity) compoundItem.SecondaryComponent.Product).Id) ??
+                    var menuItem = GetProduct(compoundItem.SecondaryComponent.Product.Id) ??
                                    throw new ArgumentNullException("Позиция",
                                        $"Не удалось получить данные для {compoundItem.SecondaryComponent.Product.Name} из сервиса Bellissimo");
                     sales.Add(GetSaleItem(new SaleItemRawValue
@@ -356,7 +355,7 @@ namespace Plugin.App.Services
                 if (compoundItem.CommonModifiers.Count > 0)
                     sales.AddRange(compoundItem.CommonModifiers.Select(item =>
                     {
-                        var menuItem = GetProduct(((IEntity) item.Product).Id) ??
+                        var menuItem = GetProduct(item.Product.Id) ??
                                        throw new ArgumentNullException(nameof(rootItem),
                                            $"Не удалось получить данные для {item.Product.Name} из сервиса Bellissimo");
                         return GetSaleItem(new SaleItemRawValue

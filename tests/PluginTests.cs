@@ -6,8 +6,8 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary> One test a job, typed into the host stand-in as a cashier would. </summary>
-    public class JobTests
+    /// <summary> What the plug-in does, typed into the host stand-in as a cashier would. </summary>
+    public class PluginTests
     {
         private const string Sync = "press UC: Синхронизация данных Bellissimo EPOS";
 

@@ -119,7 +119,7 @@ namespace Host
                 else
                     order.ItemList.Add(item);
             });
-            Write($"{(modifier ? "  + " : "+ ")}{product.Name} x{F(item.Amount)} = {F(item.Cost)}");
+            Write($"{(modifier ? "  + " : "+ ")}{product.Name} x{Format(item.Amount)} = {Format(item.Cost)}");
         }
 
         private void AddCompound(string text)
@@ -127,7 +127,7 @@ namespace Host
             var products = text.Split('|').Select(name => FindProduct(name) ?? throw new ArgumentException($"No product '{name.Trim()}'")).ToList();
             var parts = products.Select(p => new ProductItem(p, 1, p.Price / products.Count)).ToList();
             Edit(order => order.ItemList.Add(new CompoundItem { PrimaryComponent = parts[0], SecondaryComponent = parts.ElementAtOrDefault(1) }));
-            Write($"+ {string.Join(" / ", products.Select(p => p.Name))} = {F(parts.Sum(p => p.Cost))}");
+            Write($"+ {string.Join(" / ", products.Select(p => p.Name))} = {Format(parts.Sum(p => p.Cost))}");
         }
 
         private void AddPayment(string text)
@@ -139,7 +139,7 @@ namespace Host
                 Type = _pos.Menu.PaymentTypes.Find(t => Same(t.Name, name)) ?? throw new ArgumentException($"No payment type '{name}'")
             };
             Edit(order => order.PaymentList.Add(payment));
-            Write($"$ {payment.Type.Name} {F(payment.Sum)}");
+            Write($"$ {payment.Type.Name} {Format(payment.Sum)}");
         }
 
         private void SetData(string text)
@@ -193,21 +193,21 @@ namespace Host
             {
                 yield return Describe(root, details);
                 foreach (var m in (root as IOrderProductItem)?.AssignedModifiers ?? ((IOrderCompoundItem)root).CommonModifiers)
-                    yield return $"  + {m.Product.Name} x{F(m.Amount)} = {F(m.ResultSum)}";
+                    yield return $"  + {m.Product.Name} x{Format(m.Amount)} = {Format(m.ResultSum)}";
             }
             foreach (var payment in order.Payments)
-                yield return $"{payment.Type.Name} ({payment.Type.Kind}): {F(payment.Sum)}";
-            yield return $"Total: {F(order.ResultSum)}";
+                yield return $"{payment.Type.Name} ({payment.Type.Kind}): {Format(payment.Sum)}";
+            yield return $"Total: {Format(order.ResultSum)}";
         }
 
         private static string Describe(IOrderRootItem root, bool details)
         {
             var status = details ? $" [{root.Status}]" : string.Empty;
             if (root is IOrderProductItem p)
-                return $"{p.Product.Name} x{F(p.Amount)} = {F(p.ResultSum)}{status}{(details && p.CommodityMark != null ? " mark " + p.CommodityMark : "")}";
+                return $"{p.Product.Name} x{Format(p.Amount)} = {Format(p.ResultSum)}{status}{(details && p.CommodityMark != null ? " mark " + p.CommodityMark : "")}";
             var c = (IOrderCompoundItem)root;
             var parts = new[] { c.PrimaryComponent, c.SecondaryComponent }.Where(x => x != null).ToList();
-            return $"{string.Join(" / ", parts.Select(x => x.Product.Name))} = {F(parts.Sum(x => x.ResultSum))}{status}";
+            return $"{string.Join(" / ", parts.Select(x => x.Product.Name))} = {Format(parts.Sum(x => x.ResultSum))}{status}";
         }
 
         private Order OpenOrder()
@@ -244,7 +244,7 @@ namespace Host
 
         private static string Title(Order order) => $"Order #{order.Number} ({order.Kind}{(order.OriginName is null ? "" : ", " + order.OriginName)})";
 
-        private static string F(decimal value) => value.ToString("0.##", CultureInfo.InvariantCulture);
+        private static string Format(decimal value) => value.ToString("0.##", CultureInfo.InvariantCulture);
 
         private void Write(string line) => _pos.Output.WriteLine(line);
     }

@@ -141,6 +141,16 @@ namespace Tests
                 Assert.Contains("4780069000178", File.ReadAllText(Path.Combine(stale.WorkDirectory, "configs", "Nomenclature.dat")));
             }
 
+            // a fetch that keeps failing is retried by one task, not by one more at each sync
+            var failing = new Terminal(prepare: work =>
+            {
+                File.Delete(Path.Combine(work, "configs", "Nomenclature.dat"));
+                Directory.CreateDirectory(Path.Combine(work, "configs", "Nomenclature.dat"));
+            });
+            using (failing)
+                failing.Run(Sync, Sync, "wait 1");
+            Assert.Equal(1, Count(failing.Log, "Get or write nomenclature data is failded"));
+
             using var missing = new Terminal(prepare: work => File.Delete(Path.Combine(work, "configs", "Nomenclature.dat")));
             Assert.Contains("| Номер чека: № 1", missing.Run(sale));
         }

@@ -179,6 +179,7 @@ namespace Plugin.App.EventHandlers
 
 		public void Dispose()
 		{
+			_disposable.Dispose();
 		}
 	}
 }
@@ -225,7 +226,7 @@ namespace Plugin.App.EventHandlers
 			_credentials = credentials;
 			(from q in notificationService.OrderChanged.WhereNotNull()
 				where q.EventType == EntityEventType.Updated
-				select q).Throttle(TimeSpan.FromSeconds(1.0)).Subscribe(DebugLog);
+				select q).Throttle(TimeSpan.FromSeconds(1.0)).Subscribe(DebugLog).DisposeWith(_disposable);
 			if (configurationService.Get().FeatureFlag)
 			{
 				notificationService.DeliveryOrderChanged.WhereNotNull()
@@ -385,6 +386,7 @@ namespace Plugin.App.EventHandlers
 
 		public void Dispose()
 		{
+			_disposable.Dispose();
 		}
 	}
 }

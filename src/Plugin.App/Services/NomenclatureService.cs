@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Clients.Ixtano.Interfaces;
 using Clients.Ixtano.Models;
@@ -29,6 +30,9 @@ namespace Plugin.App.Services
         private readonly IMenuItemsClient _menuItemsClient;
         private readonly CompositeDisposable _disposable = new CompositeDisposable();
         private readonly IObservable<long> _interval = Observable.Interval(TimeSpan.FromHours(1));
+
+        private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
+        private Task _update;
 
         private DateTimeOffset _lastUpdateNomenclature;
         
@@ -79,7 +83,9 @@ namespace Plugin.App.Services
         {
             try
             {
-                Task.Run(() =>
+                if (_update is { IsCompleted: false })
+                    return true;
+                _update = Task.Run(() =>
                 {
                     var nomenclatureData = Policy
                         .Handle<Exception>()
@@ -88,7 +94,7 @@ namespace Plugin.App.Services
                             {
                                 _logger?.Information(exception, "[{Service}] Get or write nomenclature data is failded: {ExMessage}", nameof(NomenclatureService), exception.Message);
                             })
-                        .Execute(() =>
+                        .Execute(_ =>
                         {
                             var nomenclature = new NomenclatureData
                             {
@@ -105,13 +111,14 @@ namespace Plugin.App.Services
                                 _lastUpdateNomenclature = nomenclature.UpdateAt;
                                 return nomenclature;
                             }
-                        });
+                        }, _cancellation.Token);
 
                     if (nomenclatureData is not null)
                         _cache.Add(_nomenclatureKey, nomenclatureData);
 
                     return true;
-                });
+                }, _cancellation.Token);
+                return true;
             }
             catch (Exception e)
             {
@@ -181,6 +188,7 @@ namespace Plugin.App.Services
         {
             _cache.Remove(_nomenclatureKey);
             _disposable?.Dispose();
+            _cancellation.Cancel();
             _logger.Information("[{Service}] Stop worker updater nomenclature", nameof(NomenclatureService));
         }
 
